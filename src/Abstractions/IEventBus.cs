@@ -1,0 +1,19 @@
+namespace InterviewCopilot.Core.Abstractions;
+
+/// Stage 1 wires the in-process channel implementation. Consumers iterate with
+/// `IAsyncEnumerable<T>` and cancel via the supplied <see cref="CancellationToken"/>;
+/// because `foreach await` does not honour cancellation for WaitToReadAsync alone,
+/// the test/dispatcher pattern uses:
+/// <code>
+/// var reader = channel.Reader;
+/// while (await reader.WaitToReadAsync(ct).ConfigureAwait(false))
+/// {
+///     while (reader.TryRead(out var item)) { ... }
+/// }
+/// </code>
+public interface IEventBus
+{
+    void Publish<T>(T evt);
+
+    IAsyncEnumerable<T> Subscribe<T>(CancellationToken ct);
+}

@@ -1,0 +1,8 @@
+using InterviewCopilot.Core.Events;
+
+namespace InterviewCopilot.Core.Abstractions;
+
+public interface ILanguageModel
+{
+    IAsyncEnumerable<LlmTokenEvent> StreamAsync(LlmRequest request, CancellationToken ct);
+}

@@ -1,0 +1,6 @@
+namespace InterviewCopilot.Core.Auth;
+
+public interface IBrowserLauncher
+{
+    void Open(string url);
+}

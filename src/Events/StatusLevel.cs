@@ -1,0 +1,8 @@
+namespace InterviewCopilot.Core.Events;
+
+public enum StatusLevel
+{
+    Info,
+    Warning,
+    Error,
+}
