@@ -431,7 +431,7 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
         }
     }
 
-    static double ComputePcm16RmsDb(ReadOnlySpan<byte> pcm16)
+    internal static double ComputePcm16RmsDb(ReadOnlySpan<byte> pcm16)
     {
         if (pcm16.Length < 2)
         {

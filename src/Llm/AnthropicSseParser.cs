@@ -71,10 +71,10 @@ internal static class AnthropicSseParser
                 // Caller is NOT cancelling, so the linked token must have fired
                 // via the idle timeout — provider silence, not user intent.
                 LogAbnormalEnd(logger, model, usage, "stalled");
-                // AllowRetry is true because silence is treated as a transient provider fault;
+                // retryable is true because silence is treated as a transient provider fault;
                 // nothing has been promised to the caller beyond the deltas already yielded.
                 throw new LlmRequestException(
-                    LlmFailureKind.StreamInterrupted, AllowRetry: true,
+                    LlmFailureKind.StreamInterrupted, retryable: true,
                     $"stream stalled — no data for {idleTimeout.TotalSeconds:F0}s");
             }
 
@@ -204,7 +204,7 @@ internal static class AnthropicSseParser
 
         LogAbnormalEnd(logger, model, usage, "closed before message_stop");
         throw new LlmRequestException(
-            LlmFailureKind.StreamInterrupted, AllowRetry: true,
+            LlmFailureKind.StreamInterrupted, retryable: true,
             "provider closed the stream before message_stop");
     }
 

@@ -132,13 +132,13 @@ public sealed class ClaudeLanguageModel : ILanguageModel
         catch (OperationCanceledException ex)
         {
             _logger.LogError(ex, "Claude request produced no response headers within {Seconds}s", LlmStreamTimeouts.Headers.TotalSeconds);
-            throw new LlmRequestException(LlmFailureKind.Transient, retryable: true,
+            throw new LlmRequestException(LlmFailureKind.Network, retryable: true,
                 $"no response headers within {LlmStreamTimeouts.Headers.TotalSeconds:F0}s", inner: ex);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Claude request send failed");
-            throw new LlmRequestException(LlmFailureKind.Transient, retryable: true,
+            throw new LlmRequestException(LlmFailureKind.Network, retryable: true,
                 $"network error: {ex.Message}", inner: ex);
         }
 
@@ -159,7 +159,7 @@ public sealed class ClaudeLanguageModel : ILanguageModel
             // Log the raw body (dev aid) but keep the user-facing message small: the parsed `error.message`
             // when the API sent one, else a terse marker. Never surface a raw HTML/JSON blob in the toast.
             _logger.LogError("Claude HTTP {Status}: {Body}", status, err);
-            throw new LlmRequestException(LlmFailureKind.Http, LlmRequestException.IsRetryable(status),
+            throw new LlmRequestException(LlmFailureKind.HttpStatus, LlmRequestException.IsRetryable(status),
                 $"Claude API error {status}: {ParseErrorMessage(err) ?? "see the log for details"}", statusCode: status);
         }
 

@@ -38,18 +38,20 @@ public sealed class FallbackLanguageModel : ILanguageModel
         // streams never stay open at once.
         await using (var primary = _inner.StreamAsync(request, ct).GetAsyncEnumerator(ct))
         {
-            try
+            // The catch wraps MoveNextAsync only; C# forbids yield return inside a try that
+            // has a catch, which is why the failure is stored and handled after the loop.
+            while (true)
             {
-                // The catch wraps MoveNextAsync only; C# forbids yield return inside a try that
-                // has a catch, which is why the failure is stored and handled after the block.
-                while (await primary.MoveNextAsync().ConfigureAwait(false))
+                try
                 {
-                    yield return primary.Current;
+                    if (!await primary.MoveNextAsync().ConfigureAwait(false)) break;
                 }
-            }
-            catch (LlmRequestException ex) when (ex.Retryable && fallbackAvailable)
-            {
-                failure = ex;
+                catch (LlmRequestException ex) when (ex.Retryable && fallbackAvailable)
+                {
+                    failure = ex;
+                    break;
+                }
+                yield return primary.Current;
             }
         }
 

@@ -44,22 +44,3 @@ public sealed class LlmRequestException : Exception
     public static bool IsRetryable(int status) => status is 429 or 500 or 502 or 503 or 504 or 529;
 }
 
-/// <summary>The normalized class of an LLM failure.</summary>
-public enum LlmFailureKind
-{
-    /// <summary>
-    /// Timeout, RateLimited, ServerError and ConnectionDropped map to the transport errors
-    /// described as retryable; the rest describe request or configuration problems a retry would
-    /// repeat.
-    /// </summary>
-    Timeout,
-    RateLimited,
-    ServerError,
-    ConnectionDropped,
-    ContextLengthExceeded,
-    PayloadTooLarge,
-    Auth,
-    InvalidModel,
-    Cancelled,
-    Unknown
-}

@@ -67,14 +67,14 @@ public sealed class RelayLanguageModel : ILanguageModel
             _logger.LogError(ex,
                 "Relay request produced no response headers within {Seconds}s",
                 LlmStreamTimeouts.Headers.TotalSeconds);
-            throw new LlmRequestException(LlmFailureKind.Transient, retryable: true,
-                $"no response headers within {LlmStreamTimeouts.Headers.TotalSeconds:F0}s", innerException: ex);
+            throw new LlmRequestException(LlmFailureKind.Network, retryable: true,
+                $"no response headers within {LlmStreamTimeouts.Headers.TotalSeconds:F0}s", inner: ex);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Relay request send failed");
-            throw new LlmRequestException(LlmFailureKind.Transient, retryable: true,
-                $"network error: {ex.Message}", innerException: ex);
+            throw new LlmRequestException(LlmFailureKind.Network, retryable: true,
+                $"network error: {ex.Message}", inner: ex);
         }
 
         // Relax the deadline for body streaming: it inherits `cts`, so if it stays at

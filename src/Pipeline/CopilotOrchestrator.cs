@@ -261,7 +261,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         // The options are fixed when the pump opens. A language or multi-language change only
         // takes effect through a pump restart, which is why ProfileChangePumpAsync restarts both
         // pumps. The multi-language flag is read from the active profile at this moment.
-        var options = new SttOptions(_currentListenLang, multiLang, VadEndpointingMs: 300, Speaker: speaker);
+        var options = new SttOptions(_currentListenLang, multiLang, EndpointingMs: 300, Speaker: speaker);
         try
         {
             await foreach (var transcript in _stt.StreamAsync(source.Frames(ct), options, ct).ConfigureAwait(false))
@@ -440,7 +440,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             // no live stream exists.
             State = CaptureState.Paused;
             _bus.Publish(new CaptureStateChangedEvent(CaptureState.Paused));
-            _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Capture paused", key: "Status_CapturePaused"));
+            _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Capture paused", MessageKey: "Status_CapturePaused"));
             _logger.LogInformation("Capture paused");
         }
         finally
@@ -479,7 +479,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
 
         // Publish the paused state, as at startup.
         _bus.Publish(new CaptureStateChangedEvent(CaptureState.Paused));
-        _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Session ended", key: "Status_SessionEnded"));
+        _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Session ended", MessageKey: "Status_SessionEnded"));
 
         _logger.LogInformation("Session ended; transcript cleared");
     }
@@ -489,7 +489,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         var shot = await _screenCapture.CaptureActiveMonitorAsync(ct).ConfigureAwait(false);
         _screenshots.Append(shot);
         // The displayed count is out of 4.
-        _bus.Publish(new StatusEvent("screenshot", StatusLevel.Info, $"Screenshot captured ({_screenshots.Count}/4)", key: "Status_ScreenshotCaptured"));
+        _bus.Publish(new StatusEvent("screenshot", StatusLevel.Info, $"Screenshot captured ({_screenshots.Count}/4)", MessageKey: "Status_ScreenshotCaptured"));
     }
 
     // "Start was clicked." Holds _sttGate across the transition and the pump start together
@@ -503,7 +503,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         if (_backend.Mode == BackendMode.Relay && !_identity.IsSignedIn)
         {
             _logger.LogInformation("Start blocked — not signed in; sign-in required");
-            _bus.Publish(new StatusEvent("auth", StatusLevel.Warning, "Sign in to start your interview", key: "Status_SignInRequired"));
+            _bus.Publish(new StatusEvent("auth", StatusLevel.Warning, "Sign in to start your interview", MessageKey: "Status_SignInRequired"));
             return;
         }
 
@@ -535,7 +535,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             State = CaptureState.Capturing;
             HasEverResumed = true;
             _bus.Publish(new CaptureStateChangedEvent(CaptureState.Capturing));
-            _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Capture resumed", key: "Status_CaptureResumed"));
+            _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Capture resumed", MessageKey: "Status_CaptureResumed"));
             _logger.LogInformation("Capture resumed");
         }
         finally
@@ -549,7 +549,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         var active = _profiles.Active;
         if (active is null)
         {
-            _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Warning, "No active profile — cannot swap language", key: "Status_NoProfile"));
+            _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Warning, "No active profile — cannot swap language", MessageKey: "Status_NoProfile"));
             return;
         }
 
@@ -579,7 +579,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             "orchestrator",
             StatusLevel.Info,
             "Session language → " + LanguageCatalog.DisplayName(next),
-            key: "Status_LanguageSwapped"));
+            MessageKey: "Status_LanguageSwapped"));
     }
 
     // The hotkey path reaches this with no HTTP request behind it. Fire-and-forget: swapping a
@@ -650,7 +650,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             try
             {
                 await Task.Delay(AutoTriggerDebounceMs, delayCts.Token).ConfigureAwait(false);
-                _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Auto-trigger fired", key: "Status_AutoTrigger"));
+                _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Info, "Auto-trigger fired", MessageKey: "Status_AutoTrigger"));
                 // The outer token is passed here, not delayCts. Once the debounce has elapsed,
                 // cancelling the auto-trigger no longer reaches this generation; only the
                 // generation's own source in _llmCts stops it.
@@ -668,7 +668,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
     /// </summary>
     private void PublishGenerationCancelled()
     {
-        _bus.Publish(new StatusEvent("llm", StatusLevel.Info, "Generation cancelled", key: "Status_LlmCancelled"));
+        _bus.Publish(new StatusEvent("llm", StatusLevel.Info, "Generation cancelled", MessageKey: "Status_LlmCancelled"));
     }
 
     private async Task TriggerAsync(CancellationToken outerCt, bool isRegenerate = false)
@@ -681,7 +681,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             // means capture was never started; a non-empty one means it was paused.
             _bus.Publish(new StatusEvent("orchestrator", StatusLevel.Warning,
                 _ring.SnapshotDialogue().Length == 0 ? "Click Start to begin capture" : "Capture paused — resume to trigger",
-                key: "Status_TriggerWhilePaused"));
+                MessageKey: "Status_TriggerWhilePaused"));
             return;
         }
 
@@ -787,10 +787,10 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             SystemPrompt: systemPrompt,
             UserPrompt: userPrompt,
             MaxTokens: maxTokens,
-            UseCacheControl: true,
+            EnablePromptCache: true,
             Images: images,
             FallbackModel: _profiles.Active?.FallbackModel,
-            UseThinking: thinking,
+            EnableThinking: thinking,
             Effort: PromptTemplates.EffortForMode(mode));
 
         var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -819,7 +819,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
                     _bus.Publish(new StatusEvent(
                         "llm", StatusLevel.Warning,
                         "Claude declined to answer — press Ctrl+Shift+R to try again",
-                        key: "Status_LlmRefused"));
+                        MessageKey: "Status_LlmRefused"));
             }
         }
         catch (OperationCanceledException)

@@ -8,7 +8,7 @@ namespace InterviewCopilot.Core.Profiles;
 internal static class DefaultProfileSeed
 {
     /// <summary>
-    /// A fixed id, so every user's default profile shares it and is told apart by UserId.
+    /// A fixed id, so every user's default profile shares it and is told apart by OwnerId.
     /// </summary>
     public const string Id = "default";
 
@@ -19,23 +19,23 @@ internal static class DefaultProfileSeed
         new(
             SchemaVersion: 1,
             Id: Id,
-            UserId: user.OwnerId,
+            OwnerId: user.OwnerId,
             Name: "Default",
             Role: "Senior Full-Stack Engineer",
             Company: "(no specific target)",
-            TargetUrl: null,
             CvPath: null,
-            CvText: string.Empty,
-            KnownTech: [],
-            ModelAudio: "claude-sonnet-5-5",
-            Language: "en",
-            ResponseLanguage: "en",
-            Approach: "general",
-            ShortFormat: "standard",
-            DevMode: false,
-            ExecutiveMode: false,
-            ModelLight: "claude-haiku-5-5",
-            UseAutoClassifier: true,
+            JobDescription: null,
+            ExtraInstructions: null,
+            KnowledgeBasePaths: [],
+            Model: "claude-sonnet-5-5",
+            ListenLanguage: "en",
+            RespondLanguage: "en",
+            InterviewMode: "general",
+            Verbosity: "standard",
+            AutoTrigger: true,
+            MultiLanguage: false,
+            FallbackModel: "claude-haiku-5-5",
+            LogConversation: false,
             CreatedAt: now,
             UpdatedAt: now);
 }

@@ -50,7 +50,7 @@ public sealed class DpapiFileSecretProvider : ISecretProvider
     /// </summary>
     private string PathFor(UserContext user) => Path.Combine(_baseDir, Sanitize(user.OwnerId) + ".json");
 
-    private static string Sanitize(string s)
+    internal static string Sanitize(string s)
     {
         var invalid = Path.GetInvalidFileNameChars();
         var sb = new StringBuilder(s.Length);

@@ -546,8 +546,8 @@ public sealed class DeepgramSpeechToText : ISpeechToText
                     Text: alt.Transcript,
                     IsFinal: msg.IsFinal,
                     SpeechFinal: msg.SpeechFinal,
-                    Language: msg.Channel?.DetectedLanguage ?? requestedLanguage,
-                    Timestamp: TimeSpan.FromSeconds(msg.Start),
+                    LanguageDetected: msg.Channel?.DetectedLanguage ?? requestedLanguage,
+                    StartedAt: TimeSpan.FromSeconds(msg.Start),
                     Speaker: speaker);
                 // Marks this session as productive before the write, so a failure that follows
                 // resets the reconnect counter.

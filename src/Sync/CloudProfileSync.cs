@@ -84,6 +84,8 @@ public sealed class CloudProfileSync : IProfileSync
     public async Task<ProfileSyncOutcome> InitializeAsync(
         UserContext user, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return ProfileSyncOutcome.None;
         var imported = await _importer.RunAsync(user, ct).ConfigureAwait(false);
         // A refusal seen during import counts as already notified, so the reconcile that follows
         // stays silent for this account.
@@ -97,6 +99,8 @@ public sealed class CloudProfileSync : IProfileSync
     public async Task<ProfileSyncOutcome> SyncAsync(
         UserContext user, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return ProfileSyncOutcome.None;
         ProfileSyncOutcome result;
         // The wait sits outside the try, so a cancelled wait throws out of this method. The
         // finally must never release a gate that was not taken.
@@ -117,6 +121,8 @@ public sealed class CloudProfileSync : IProfileSync
     public async Task<ProfileSyncOutcome> PushAsync(
         UserContext user, string localProfileId, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return ProfileSyncOutcome.None;
         ProfileSyncOutcome result;
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try { result = await PushLockedAsync(user, localProfileId, ct).ConfigureAwait(false); }
@@ -156,6 +162,8 @@ public sealed class CloudProfileSync : IProfileSync
     public async Task<ProfileSyncOutcome> PushDeleteAsync(
         UserContext user, string localProfileId, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return ProfileSyncOutcome.None;
         ProfileSyncOutcome result;
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try { result = await PushDeleteLockedAsync(user, localProfileId, ct).ConfigureAwait(false); }

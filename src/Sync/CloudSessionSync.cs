@@ -53,6 +53,8 @@ public sealed class CloudSessionSync(
     /// <inheritdoc />
     public async Task TrackAsync(UserContext user, string localSessionId, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return;
         try
         {
             // Cancellation while waiting for the gate means it was never taken, so this returns
@@ -115,6 +117,8 @@ public sealed class CloudSessionSync(
     /// <inheritdoc />
     public async Task<SessionSyncOutcome> SyncAsync(UserContext user, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return SessionSyncOutcome.None;
         // Stays zero when the sweep throws, so the status then reports no sessions waiting.
         var  waiting = 0;
         await _gate.WaitAsync(ct).ConfigureAwait(false);
@@ -148,6 +152,8 @@ public sealed class CloudSessionSync(
     /// <inheritdoc />
     public async Task<SessionSyncOutcome> PushAsync(UserContext user, string localSessionId, CancellationToken ct)
     {
+        // The local owner has no account to sync with (Local mode, sync off, signed out).
+        if (user == UserContext.Local) return SessionSyncOutcome.None;
         var outcome = SessionSyncOutcome.None;
         var waiting = 0;
         await _gate.WaitAsync(ct).ConfigureAwait(false);

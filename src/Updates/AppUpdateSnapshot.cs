@@ -34,9 +34,9 @@ public sealed record AppUpdateSnapshot(
         if (downloadInProgress)
             return new(AppUpdateState.Downloading, runningVersion, availableVersion);
         // Before any completed check, a failure reads as CheckFailed; without one it reads as
-        // Checking. Once a check has completed, lastCheckFailed is ignored.
+        // NeverChecked. Once a check has completed, lastCheckFailed is ignored.
         if (!hasChecked)
-            return new(lastCheckFailed ? AppUpdateState.CheckFailed : AppUpdateState.Checking, runningVersion, null);
+            return new(lastCheckFailed ? AppUpdateState.CheckFailed : AppUpdateState.NeverChecked, runningVersion, null);
         // Any non-null version, even an empty one, counts as available; the caller decides what
         // null means.
         if (availableVersion is not null)
