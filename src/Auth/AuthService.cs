@@ -17,7 +17,9 @@ public sealed class AuthService : IAuthService, IIdentityState
 {
     /// <summary>
     /// Named <see cref="HttpClient"/> used for identity/API calls. Registered
-    /// at app startup with the bearer-token delegating handler attached.
+    /// at app startup WITHOUT the bearer-token delegating handler: a refresh holds
+    /// <c>_refreshLock</c> while it posts to connect/token, and the handler would wait on that
+    /// lock; <c>v1/me</c> sets its own Authorization header.
     /// </summary>
     public const string HttpClientName = "backend";
 
