@@ -76,6 +76,9 @@ internal static class ClaudeStandIn
 /// <summary>Composes an answer and streams it as the Messages API's server-sent events.</summary>
 internal static class AnswerStream
 {
+    /// <summary>About the pace a model streams at.</summary>
+    private static readonly TimeSpan WordInterval = TimeSpan.FromMilliseconds(15);
+
     public static async Task<TokenUsage> WriteAsync(HttpResponse response, AnswerRequest request, PromptCache cache, string scope, CancellationToken ct)
     {
         var answer = Compose(request);
@@ -107,7 +110,10 @@ internal static class AnswerStream
         }, ct);
         await Send(response, "content_block_start", new { type = "content_block_start", index = 0, content_block = new { type = "text", text = "" } }, ct);
         foreach (var piece in Pieces(answer))
+        {
             await Send(response, "content_block_delta", new { type = "content_block_delta", index = 0, delta = new { type = "text_delta", text = piece } }, ct);
+            await Task.Delay(WordInterval, ct);
+        }
         await Send(response, "content_block_stop", new { type = "content_block_stop", index = 0 }, ct);
         await Send(response, "message_delta", new { type = "message_delta", delta = new { stop_reason = stopReason }, usage = new { output_tokens = usage.OutputTokens } }, ct);
         await Send(response, "message_stop", new { type = "message_stop" }, ct);
