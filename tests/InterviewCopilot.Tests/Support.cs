@@ -142,7 +142,7 @@ internal sealed class AppUnderTest : IAsyncDisposable
     /// <summary>The WAV files are the microphone and the system audio; null leaves that device absent.</summary>
     public static async Task<AppUnderTest> StartAsync(BackendMode mode, Action<StandInOptions>? server = null,
         Dictionary<string, string?>? settings = null, string? microphoneWav = null, string? systemAudioWav = null,
-        Func<string, Task>? beforeStart = null)
+        Func<string, StandInServers, Task>? beforeStart = null)
     {
         Environment.SetEnvironmentVariable("INTERVIEWCOPILOT_MICROPHONE_WAV", microphoneWav);
         Environment.SetEnvironmentVariable("INTERVIEWCOPILOT_SYSTEM_AUDIO_WAV", systemAudioWav);
@@ -155,7 +155,7 @@ internal sealed class AppUnderTest : IAsyncDisposable
         server?.Invoke(options);
         var servers = await StandInServers.StartAsync(options);
         var dataRoot = TestEnvironment.NewFolder();
-        if (beforeStart is not null) await beforeStart(dataRoot);
+        if (beforeStart is not null) await beforeStart(dataRoot, servers);
         var all = new Dictionary<string, string?>
         {
             ["Backend:Mode"] = mode.ToString(),
@@ -186,6 +186,8 @@ internal sealed class AppUnderTest : IAsyncDisposable
     {
         await Get<IAuthService>().SignInAsync();
         await TestEnvironment.Until(() => Get<IIdentityState>().IsSignedIn && Get<IIdentityState>().Sub is not null, "sign-in");
+        // Signing in re-homes the profiles on the account, in the background.
+        await TestEnvironment.Until(() => Get<IProfileService>().Active?.OwnerId == Get<IIdentityState>().Sub, "the account's profile");
     }
 
     public async ValueTask DisposeAsync()
@@ -230,6 +232,11 @@ internal static class Recordings
         await TestEnvironment.Until(() => tokens.Answers().Count >= count, $"answer {count}");
         return tokens.Answers()[count - 1];
     }
+
+    /// <summary>The profile store the program keeps under a data root.</summary>
+    public static IProfileStore Store(string dataRoot) => new InterviewCopilot.Core.Profiles.JsonFileProfileStore(
+        Microsoft.Extensions.Options.Options.Create(new InterviewCopilot.Core.Profiles.ProfileStoreOptions { RootDirectory = Path.Combine(dataRoot, "profiles") }),
+        Microsoft.Extensions.Logging.Abstractions.NullLogger<InterviewCopilot.Core.Profiles.JsonFileProfileStore>.Instance);
 
     /// <summary>A profile as the program seeds one, under another id and name.</summary>
     public static Profile Profile(UserContext owner, string id, string name) =>
