@@ -84,7 +84,7 @@ public sealed class JobTests
         app.Get<IEventBus>().Publish(new HotkeyEvent(HotkeyAction.PauseResume));
         await states.WaitFor(s => s.State == CaptureState.Paused, "pause");
         app.Get<IEventBus>().Publish(new HotkeyEvent(HotkeyAction.PauseResume));
-        await states.WaitFor(s => s.State == CaptureState.Capturing, "resume");
+        await TestEnvironment.Until(() => states.All.Count(s => s.State == CaptureState.Capturing) == 2, "resume");
         Assert.Equal(CaptureState.Capturing, app.Get<CopilotOrchestrator>().State);
     }
 
