@@ -41,7 +41,6 @@ public sealed class CaptureTests
         using var bus = new ChannelEventBus();
         using var status = new Recorder<StatusEvent>(bus);
         await using var loopback = new LoopbackCaptureService(bus, new EchoGate(TimeProvider.System), NullLogger<LoopbackCaptureService>.Instance);
-        await Task.Delay(100);
 
         loopback.Start();
         await status.WaitFor(s => s.MessageKey == "Status_LoopbackCaptureFailed", "the unavailable notice");

@@ -98,11 +98,14 @@ internal sealed class Recorder<T> : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly ConcurrentQueue<T> _seen = new();
 
-    public Recorder(IEventBus bus) => _ = Task.Run(async () =>
+    /// <summary>Subscribed before the constructor returns: the subscription starts synchronously.</summary>
+    public Recorder(IEventBus bus) => _ = RecordAsync(bus);
+
+    private async Task RecordAsync(IEventBus bus)
     {
         try { await foreach (var e in bus.Subscribe<T>(_stop.Token)) _seen.Enqueue(e); }
         catch (OperationCanceledException) { }
-    });
+    }
 
     public IReadOnlyList<T> All => _seen.ToList();
 
