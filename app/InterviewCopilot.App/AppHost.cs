@@ -77,8 +77,9 @@ public static class AppHost
         services.AddSingleton<IProfileService>(sp => sp.GetRequiredService<ProfileService>());
         services.AddSingleton<IConversationLog>(sp => new JsonFileConversationLog(
             Path.Combine(dataRoot, "conversations"), sp.GetRequiredService<ILogger<JsonFileConversationLog>>()));
-        services.AddSingleton<ISyncStateStore>(new JsonSyncStateStore(Path.Combine(dataRoot, "sync")));
-        services.AddSingleton<ISessionSyncStateStore>(new JsonSessionSyncStateStore(Path.Combine(dataRoot, "sync")));
+        var syncState = new JsonSyncStateStore(Path.Combine(dataRoot, "sync"));
+        services.AddSingleton<ISyncStateStore>(syncState);
+        services.AddSingleton<ISessionSyncStateStore>(syncState);
         services.AddSingleton<ISyncStatus, InMemorySyncStatus>();
         services.AddSingleton<IImportLocalProfiles, LocalProfileImporter>();
         services.AddSingleton<IProfileSync, CloudProfileSync>();

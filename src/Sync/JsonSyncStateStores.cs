@@ -3,30 +3,27 @@ using InterviewCopilot.Core.Profiles;
 
 namespace InterviewCopilot.Core.Sync;
 
-/// <summary>The profile links, one JSON file per account: <c>{baseDir}/{owner}.profiles.json</c>.</summary>
-public sealed class JsonSyncStateStore(string baseDir) : ISyncStateStore
+/// <summary>
+/// The sync links, a JSON file per account for each engine: <c>{baseDir}/{owner}.profiles.json</c>
+/// and <c>{baseDir}/{owner}.sessions.json</c>. A missing file loads as the empty state.
+/// </summary>
+public sealed class JsonSyncStateStore(string baseDir) : ISyncStateStore, ISessionSyncStateStore
 {
-    public async Task<ProfileSyncState> LoadAsync(UserContext user, CancellationToken ct) =>
-        await JsonFile.ReadAsync<ProfileSyncState>(PathFor(user), ct).ConfigureAwait(false)
-        ?? ProfileSyncState.Empty(user.OwnerId);
+    Task<ProfileSyncState> ISyncStateStore.LoadAsync(UserContext user, CancellationToken ct) =>
+        LoadAsync(user, "profiles", ProfileSyncState.Empty, ct);
 
-    public Task SaveAsync(UserContext user, ProfileSyncState state, CancellationToken ct) =>
-        JsonFile.WriteAsync(PathFor(user), state, ct);
+    Task ISyncStateStore.SaveAsync(UserContext user, ProfileSyncState state, CancellationToken ct) =>
+        JsonFile.WriteAsync(PathFor(user, "profiles"), state, ct);
 
-    private string PathFor(UserContext user) =>
-        Path.Combine(baseDir, JsonFileProfileStore.Sanitize(user.OwnerId) + ".profiles.json");
-}
+    Task<SessionSyncState> ISessionSyncStateStore.LoadAsync(UserContext user, CancellationToken ct) =>
+        LoadAsync(user, "sessions", SessionSyncState.Empty, ct);
 
-/// <summary>The session links, one JSON file per account: <c>{baseDir}/{owner}.sessions.json</c>.</summary>
-public sealed class JsonSessionSyncStateStore(string baseDir) : ISessionSyncStateStore
-{
-    public async Task<SessionSyncState> LoadAsync(UserContext user, CancellationToken ct) =>
-        await JsonFile.ReadAsync<SessionSyncState>(PathFor(user), ct).ConfigureAwait(false)
-        ?? SessionSyncState.Empty(user.OwnerId);
+    Task ISessionSyncStateStore.SaveAsync(UserContext user, SessionSyncState state, CancellationToken ct) =>
+        JsonFile.WriteAsync(PathFor(user, "sessions"), state, ct);
 
-    public Task SaveAsync(UserContext user, SessionSyncState state, CancellationToken ct) =>
-        JsonFile.WriteAsync(PathFor(user), state, ct);
+    private async Task<T> LoadAsync<T>(UserContext user, string kind, Func<string, T> empty, CancellationToken ct) =>
+        await JsonFile.ReadAsync<T>(PathFor(user, kind), ct).ConfigureAwait(false) ?? empty(user.OwnerId);
 
-    private string PathFor(UserContext user) =>
-        Path.Combine(baseDir, JsonFileProfileStore.Sanitize(user.OwnerId) + ".sessions.json");
+    private string PathFor(UserContext user, string kind) =>
+        Path.Combine(baseDir, $"{JsonFileProfileStore.Sanitize(user.OwnerId)}.{kind}.json");
 }

@@ -15,6 +15,13 @@ public sealed class JobTests
     private static string InterviewerWav(string dir, double speakAt = 0.3) =>
         TestEnvironment.Wav(Path.Combine(dir, "interviewer.wav"), 48000, 2, (speakAt, 0, 0), (1.0, 440, 0.5), (0.8, 0, 0));
 
+    private static async Task<AppUnderTest> SignedInWithInterviewerAsync()
+    {
+        var app = await AppUnderTest.StartAsync(BackendMode.Relay, systemAudioWav: InterviewerWav(TestEnvironment.NewFolder()));
+        await app.SignInAsync();
+        return app;
+    }
+
     [Fact]
     public async Task StartUpSeedsTheDefaultProfileMakesItActiveAndBuildsItsPrompt()
     {
@@ -91,9 +98,7 @@ public sealed class JobTests
     [Fact]
     public async Task AnswersStreamWithCostAfterTheInterviewerStopsAndObeyTheTranscriptWatermark()
     {
-        var dir = TestEnvironment.NewFolder();
-        await using var app = await AppUnderTest.StartAsync(BackendMode.Relay, systemAudioWav: InterviewerWav(dir));
-        await app.SignInAsync();
+        await using var app = await SignedInWithInterviewerAsync();
         var bus = app.Get<IEventBus>();
         using var tokens = new Recorder<LlmTokenEvent>(bus);
         await app.Get<CopilotOrchestrator>().ResumeAsync(default);
@@ -120,9 +125,7 @@ public sealed class JobTests
     [Fact]
     public async Task ACancelledAnswerLeavesItsTurnsForTheNextTrigger()
     {
-        var dir = TestEnvironment.NewFolder();
-        await using var app = await AppUnderTest.StartAsync(BackendMode.Relay, systemAudioWav: InterviewerWav(dir));
-        await app.SignInAsync();
+        await using var app = await SignedInWithInterviewerAsync();
         var bus = app.Get<IEventBus>();
         using var tokens = new Recorder<LlmTokenEvent>(bus);
         using var transcripts = new Recorder<TranscriptEvent>(bus);

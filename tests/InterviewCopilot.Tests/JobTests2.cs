@@ -119,7 +119,7 @@ public sealed class JobTests2
 
         await app.Status!.WaitFor(s => s.MessageKey == "Status_SessionSyncNotEntitled", "the Pro notice");
         var owner = app.Get<IDataOwnerProvider>().Current;
-        var link = Assert.Single((await new JsonSessionSyncStateStore(Path.Combine(app.DataRoot, "sync")).LoadAsync(owner, default)).Links);
+        var link = Assert.Single((await app.Get<ISessionSyncStateStore>().LoadAsync(owner, default)).Links);
         var log = (await app.Get<IConversationLog>().LoadAsync(owner, link.LocalSessionId, default))!;
         Assert.Equal(["Interviewer", "Assistant"], log.Turns.Select(t => t.Speaker));
         Assert.Equal((1, "logged"), (log.AnswerCount, log.ProfileId));

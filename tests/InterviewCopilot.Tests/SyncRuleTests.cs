@@ -40,7 +40,7 @@ public sealed class SyncRuleTests
     {
         var root = TestEnvironment.NewFolder();
         var store = Recordings.Store(root);
-        var state = new JsonSyncStateStore(root);
+        ISyncStateStore state = new JsonSyncStateStore(root);
         var account = new UserContext("acct");
         await store.SaveAsync(UserContext.Local, Recordings.Profile(UserContext.Local, "default", "Mine"), default);
         await store.SaveAsync(account, Recordings.Profile(account, "default", "Theirs"), default);
@@ -102,7 +102,7 @@ public sealed class SyncRuleTests
             bus, status, NullLogger<CloudProfileSync>.Instance);
         var sessions = new CloudSessionSync(new CloudSessionApiClient(http, NullLogger<CloudSessionApiClient>.Instance),
             new JsonFileConversationLog(root, NullLogger<JsonFileConversationLog>.Instance), store, new JsonSyncStateStore(Path.Combine(root, "sync")),
-            new JsonSessionSyncStateStore(Path.Combine(root, "sync")), new LocalDataOwnerProvider(), bus, status, NullLogger<CloudSessionSync>.Instance);
+            new JsonSyncStateStore(Path.Combine(root, "sync")), new LocalDataOwnerProvider(), bus, status, NullLogger<CloudSessionSync>.Instance);
         await store.SaveAsync(UserContext.Local, Recordings.Profile(UserContext.Local, "p", "P"), default);
 
         Assert.Equal(ProfileSyncOutcome.None, await profiles.InitializeAsync(UserContext.Local, default));
