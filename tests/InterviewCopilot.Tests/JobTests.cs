@@ -157,7 +157,9 @@ public sealed class JobTests
         Assert.Equal(ScreenshotQueue.MaxItems, app.Get<ScreenshotQueue>().Count);
 
         bus.Publish(new HotkeyEvent(HotkeyAction.Trigger));
-        Assert.Contains("4 screenshots came with it (1280x720, 1280x720, 1280x720, 1280x720)", (await tokens.WaitForAnswer(1)).Text);
+        var withScreenshots = await tokens.WaitForAnswer(1);
+        Assert.Contains("4 screenshots came with it (1280x720, 1280x720, 1280x720, 1280x720)", withScreenshots.Text);
+        Assert.True(withScreenshots.Cost > 0);
         bus.Publish(new HotkeyEvent(HotkeyAction.Trigger));
         await app.Status!.WaitFor(s => s.Message.StartsWith("No transcript or screenshot"), "the used screenshots dropped");
 
