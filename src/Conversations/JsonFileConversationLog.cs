@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using InterviewCopilot.Core.Abstractions;
 using InterviewCopilot.Core.Profiles;
 using Microsoft.Extensions.Logging;
@@ -16,7 +15,8 @@ public sealed class JsonFileConversationLog : IConversationLog
 
     private readonly string _baseDir;
     private readonly ILogger<JsonFileConversationLog> _logger;
-    private readonly ConcurrentDictionary<(string Owner, string Session), Conversation> _ledger = new();
+    // Read and written only under _gate.
+    private readonly Dictionary<(string Owner, string Session), Conversation> _ledger = new();
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public JsonFileConversationLog(string baseDir, ILogger<JsonFileConversationLog> logger)

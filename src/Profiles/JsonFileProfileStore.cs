@@ -60,26 +60,16 @@ public sealed class JsonFileProfileStore : IProfileStore
         return Task.CompletedTask;
     }
 
-    public async Task<string?> GetActiveIdAsync(UserContext user, CancellationToken ct)
-    {
-        var path = Path.Combine(DirectoryFor(user), ActiveMarkerName);
-        if (!File.Exists(path)) return null;
-        var id = (await File.ReadAllTextAsync(path, ct).ConfigureAwait(false)).Trim();
-        return id.Length == 0 ? null : id;
-    }
+    public async Task<string?> GetActiveIdAsync(UserContext user, CancellationToken ct) =>
+        await JsonFile.ReadAsync<string>(Path.Combine(DirectoryFor(user), ActiveMarkerName), ct).ConfigureAwait(false);
 
     /// <summary>A null id clears the marker.</summary>
-    public async Task SetActiveIdAsync(UserContext user, string? profileId, CancellationToken ct)
+    public Task SetActiveIdAsync(UserContext user, string? profileId, CancellationToken ct)
     {
         var path = Path.Combine(DirectoryFor(user), ActiveMarkerName);
-        if (profileId is null)
-        {
-            File.Delete(path);
-            return;
-        }
-        var tmp = path + ".tmp";
-        await File.WriteAllTextAsync(tmp, profileId, ct).ConfigureAwait(false);
-        File.Move(tmp, path, overwrite: true);
+        if (profileId is not null) return JsonFile.WriteAsync(path, profileId, ct);
+        File.Delete(path);
+        return Task.CompletedTask;
     }
 
     public string GetCvTextPath(UserContext user, string profileId) =>
