@@ -34,11 +34,12 @@ public sealed class InMemorySyncStatus : ISyncStatus
             UpdatedAt = DateTimeOffset.UtcNow,
         };
 
-    // A quiet pass (nothing changed, nothing failed) leaves a pending or failed state as it was.
+    // A quiet pass (nothing changed, nothing failed) leaves a pending or synced state as it was;
+    // a failed or refused state was the last pass's result, so a clean pass replaces it.
     private static SyncStatusSnapshot Profile(SyncStatusSnapshot current, ProfileSyncOutcome outcome)
     {
         var state = StateOf(outcome.Failed, outcome.Refused);
-        if (state == SyncState.Synced && !outcome.AnyChange && current.State != SyncState.Idle)
+        if (state == SyncState.Synced && !outcome.AnyChange && current.State is SyncState.Pending or SyncState.Synced)
             return current with { LastProfilePass = outcome };
         return current with { State = state, LastProfilePass = outcome, UpdatedAt = DateTimeOffset.UtcNow };
     }

@@ -13,7 +13,7 @@ using Microsoft.Extensions.Options;
 
 namespace InterviewCopilot.Tests;
 
-/// <summary>The session log, the importer, the STT credentials and the sync's local-owner gate.</summary>
+/// <summary>The session log, the importer, the STT credentials, the sync's local-owner gate and the sync status.</summary>
 public sealed class SyncRuleTests
 {
     [Fact]
@@ -111,6 +111,21 @@ public sealed class SyncRuleTests
         Assert.Equal(SessionSyncOutcome.None, await sessions.PushAsync(UserContext.Local, "s1", default));
         Assert.Equal(0, backend.Requests);
         Assert.False(Directory.Exists(Path.Combine(root, "sync")));
+    }
+
+    [Fact]
+    public void ACleanQuietProfilePassClearsAFailureButLeavesSessionsPending()
+    {
+        var status = new InMemorySyncStatus();
+        var failed = new UserContext("failed");
+        status.RecordProfilePass(failed, ProfileSyncOutcome.None with { Failed = 1 });
+        status.RecordProfilePass(failed, ProfileSyncOutcome.None);
+        Assert.Equal(SyncState.Synced, status.Read(failed).State);
+
+        var queued = new UserContext("queued");
+        status.RecordSessionPass(queued, SessionSyncOutcome.None, waiting: 2);
+        status.RecordProfilePass(queued, ProfileSyncOutcome.None);
+        Assert.Equal((SyncState.Pending, 2), (status.Read(queued).State, status.Read(queued).SessionsWaiting));
     }
 
     private static LocalProfileImporter Importer(IProfileStore store, ISyncStateStore state, BackendMode mode) =>
