@@ -3,6 +3,7 @@ using InterviewCopilot.Core.Abstractions;
 using InterviewCopilot.Core.Auth;
 using InterviewCopilot.Core.Events;
 using InterviewCopilot.Core.Pipeline;
+using InterviewCopilot.Core.Sync;
 using InterviewCopilot.Core.Updates;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -16,7 +17,7 @@ namespace InterviewCopilot.App;
 /// </summary>
 public sealed class ConsoleShell(IHost host, TextWriter output)
 {
-    private static readonly string[] ShellCommands = ["start", "pause", "end", "signin", "signout", "me", "quit"];
+    private static readonly string[] ShellCommands = ["start", "pause", "end", "signin", "signout", "me", "sync", "quit"];
 
     private readonly IEventBus _bus = host.Services.GetRequiredService<IEventBus>();
     private readonly CopilotOrchestrator _orchestrator = host.Services.GetRequiredService<CopilotOrchestrator>();
@@ -66,6 +67,14 @@ public sealed class ConsoleShell(IHost host, TextWriter output)
                     output.WriteLine(me is null
                         ? "[account] not signed in"
                         : $"[account] {me.Email} ({me.Sub}), tier {me.Tier}, credit ${me.Credits?.Remaining:F2} of ${me.Credits?.Granted:F2}");
+                    return true;
+                case "sync":
+                    // The overlay orb's refresh: one profile pass and one session pass, then its reading.
+                    var owner = host.Services.GetRequiredService<IDataOwnerProvider>().Current;
+                    await host.Services.GetRequiredService<IProfileSync>().SyncAsync(owner, ct).ConfigureAwait(false);
+                    await host.Services.GetRequiredService<ISessionSync>().SyncAsync(owner, ct).ConfigureAwait(false);
+                    var status = host.Services.GetRequiredService<ISyncStatus>().Read(owner);
+                    output.WriteLine($"[sync] {status.State}, sessions waiting: {status.SessionsWaiting}");
                     return true;
                 case "quit": return false;
             }

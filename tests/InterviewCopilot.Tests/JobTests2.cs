@@ -1,3 +1,4 @@
+using InterviewCopilot.App;
 using InterviewCopilot.Core;
 using InterviewCopilot.Core.Abstractions;
 using InterviewCopilot.Core.Auth;
@@ -76,11 +77,17 @@ public sealed class JobTests2
         var owner = app.Get<IDataOwnerProvider>().Current;
         var store = app.Get<IProfileStore>();
         Assert.Equal(["From this PC"], (await store.ListAsync(owner, default)).Select(p => p.Name));
+        Assert.Equal(SyncState.Refused, app.Get<ISyncStatus>().Read(owner).State);
 
         app.Servers.Backend.MarkPaid();
         var sync = app.Get<IProfileSync>();
         var api = app.Get<ICloudProfileApi>();
         Assert.Equal(1, (await sync.SyncAsync(owner, default)).Created);
+        Assert.Equal(SyncState.Synced, app.Get<ISyncStatus>().Read(owner).State);
+        // The orb's refresh, typed in the shell.
+        var shown = new StringWriter();
+        await new ConsoleShell(app.Host, shown).RunAsync(new StringReader("sync\n"), default);
+        Assert.Contains("[sync] Synced, sessions waiting: 0", shown.ToString());
         var mine = Assert.Single(await api.ListAsync(default));
         Assert.Equal("From this PC", mine.Name);
 
