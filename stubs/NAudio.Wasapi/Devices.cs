@@ -33,29 +33,19 @@ public enum DeviceState
 
 public readonly struct PropertyKey
 {
-    public PropertyKey(Guid formatId, int propertyId)
-    {
-        FormatId = formatId;
-        PropertyId = propertyId;
-    }
-
-    public Guid FormatId { get; }
-    public int PropertyId { get; }
 }
 
 /// <summary>An endpoint backed by a WAV file; the file's full path is its id.</summary>
 public sealed class MMDevice
 {
-    internal MMDevice(string path, DataFlow flow)
+    internal MMDevice(string path)
     {
         ID = Path.GetFullPath(path);
         FriendlyName = Path.GetFileName(path);
-        DataFlow = flow;
     }
 
     public string ID { get; }
     public string FriendlyName { get; }
-    public DataFlow DataFlow { get; }
 }
 
 public sealed class MMDeviceEnumerator : IDisposable
@@ -74,7 +64,7 @@ public sealed class MMDeviceEnumerator : IDisposable
         var path = Environment.GetEnvironmentVariable(dataFlow == DataFlow.Capture ? MicrophoneVariable : SystemAudioVariable);
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             throw new COMException("No audio endpoint is available for " + dataFlow, ElementNotFound);
-        return new MMDevice(path, dataFlow);
+        return new MMDevice(path);
     }
 
     /// <summary>The files never change while running, so no notification is ever raised.</summary>
