@@ -113,6 +113,8 @@ public sealed class DeepgramSpeechToText : ISpeechToText
             });
 
         using var audioCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        // Ends the session loop when the consumer stops enumerating without cancelling ct.
+        using var sessionLoopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         var audioReader = Task.Run(async () =>
         {
@@ -144,7 +146,7 @@ public sealed class DeepgramSpeechToText : ISpeechToText
         Interlocked.Increment(ref _activeStreams);
 
         var sessionLoop = Task.Run(() =>
-            RunSessionLoopAsync(options, languageParam, audioChannel.Reader, results.Writer, ct), ct);
+            RunSessionLoopAsync(options, languageParam, audioChannel.Reader, results.Writer, sessionLoopCts.Token), ct);
 
         try
         {
@@ -155,6 +157,9 @@ public sealed class DeepgramSpeechToText : ISpeechToText
         }
         finally
         {
+            // After a normal end the loop has already finished; after an early break it is still
+            // running and would never end on its own.
+            sessionLoopCts.Cancel();
             try
             {
                 await sessionLoop.ConfigureAwait(false);
@@ -269,8 +274,12 @@ public sealed class DeepgramSpeechToText : ISpeechToText
                         ws, results, speaker, languageParam, onResult: () => producedThisRun = true,
                         onFatal: description => fatalError = description, sessionCts.Token);
                     await Task.WhenAny(send, receive).ConfigureAwait(false);
-                    // Whichever loop ends first takes the other down, so a dead socket or finished
-                    // input never leaves a half-open session.
+                    // After CloseStream the receive loop runs until the service closes the socket,
+                    // so the flushed final transcripts still arrive.
+                    if (send.IsCompleted && audio.Completion.IsCompleted)
+                        await receive.ConfigureAwait(false);
+                    // Otherwise whichever loop ends first takes the other down, so a dead socket
+                    // never leaves a half-open session.
                     sessionCts.Cancel();
                     // Failures inside the loops are already logged by the loops themselves, so any
                     // exception from this await is dropped.

@@ -93,6 +93,28 @@ public sealed class JobTests
         app.Get<IEventBus>().Publish(new HotkeyEvent(HotkeyAction.PauseResume));
         await TestEnvironment.Until(() => states.All.Count(s => s.State == CaptureState.Capturing) == 2, "resume");
         Assert.Equal(CaptureState.Capturing, app.Get<CopilotOrchestrator>().State);
+
+        // Input that ends mid-utterance still gets the final the service flushes on CloseStream,
+        // and a reader that stops early while audio still flows ends the stream.
+        var stt = app.Get<ISpeechToText>();
+        var flushed = new List<TranscriptEvent>();
+        await foreach (var t in stt.StreamAsync(Tone(50), new SttOptions("en", false), default)) flushed.Add(t);
+        Assert.Contains(flushed, t => t.IsFinal && t.Text.StartsWith("Utterance 1: 1.0 seconds of speech"));
+        await Task.Run(async () => { await foreach (var _ in stt.StreamAsync(Tone(int.MaxValue), new SttOptions("en", false), default)) break; })
+            .WaitAsync(TimeSpan.FromSeconds(15));
+    }
+
+    /// <summary>A 440 Hz tone as 20 ms frames of 16 kHz mono PCM, at the pace of live capture.</summary>
+    private static async IAsyncEnumerable<AudioFrame> Tone(int frames, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken ct = default)
+    {
+        for (var i = 0; i < frames; i++)
+        {
+            var pcm = new byte[640];
+            for (var s = 0; s < 320; s++)
+                System.Buffers.Binary.BinaryPrimitives.WriteInt16LittleEndian(pcm.AsSpan(s * 2), (short)(16000 * Math.Sin(2 * Math.PI * 440 * s / 16000)));
+            yield return new AudioFrame(pcm, TimeSpan.FromMilliseconds(20 * i));
+            await Task.Delay(20, ct);
+        }
     }
 
     [Fact]
