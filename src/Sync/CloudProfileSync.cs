@@ -550,7 +550,7 @@ public sealed class CloudProfileSync : IProfileSync
                 0, false, Array.Empty<CloudFileLink>()));
             await _stateStore.SaveAsync(user, state, cancellationToken).ConfigureAwait(false);
 
-            var uploaded = await UploadLocalFilesAsync(user, created.Id, profile, cancellationToken).ConfigureAwait(false);
+            var uploaded = await UploadLocalFilesAsync(user, created.Id, profile, Array.Empty<CloudFileLink>(), cancellationToken).ConfigureAwait(false);
 
             // Local stamps are set to the server's, so the next pass sees the same version and
             // does not push again.
@@ -573,17 +573,18 @@ public sealed class CloudProfileSync : IProfileSync
         var cloudMoved = remoteUpdated is { } current && lastSeen is { } seen && IsNewerThan(current, seen);
 
         // When the cloud copy did not move, this local edit must win even if the
-        // local clock is behind the server's: send a stamp just past the cloud's.
+        // local clock is behind the server's: send a stamp just past the cloud's, beyond the
+        // tolerance, so other devices see a newer version.
         var sent = profile.UpdatedAt;
         if (!cloudMoved && remoteUpdated is { } cloudStamp && !IsNewerThan(sent, cloudStamp))
-            sent = cloudStamp + TimeSpan.FromMilliseconds(1);
+            sent = cloudStamp + StampTolerance + TimeSpan.FromMilliseconds(1);
 
         var outcome = await _api.UpdateAsync(link.CloudId, ToWrite(profile, updatedAt: sent), cancellationToken)
             .ConfigureAwait(false);
         switch (outcome)
         {
             case CloudWriteOutcome.Applied:
-                var uploaded = await UploadLocalFilesAsync(user, link.CloudId, profile, cancellationToken)
+                var uploaded = await UploadLocalFilesAsync(user, link.CloudId, profile, link.Files, cancellationToken)
                     .ConfigureAwait(false);
 
                 // Uploaded files are appended to the known ones. The file link list is not rebuilt
@@ -644,17 +645,24 @@ public sealed class CloudProfileSync : IProfileSync
 
     /// <summary>
     /// Uploads the profile's CV and its knowledge-base files (cached cloud text
-    /// excluded). Files that are missing, of an unsupported type, too large or
-    /// refused by the server are skipped rather than failing the whole push.
+    /// and files the cloud copy already holds excluded). Files that are missing, of an
+    /// unsupported type, too large or refused by the server are skipped rather than
+    /// failing the whole push.
     /// </summary>
     private async Task<List<CloudFileLink>> UploadLocalFilesAsync(
-        UserContext user, Guid cloudId, Profile profile, CancellationToken cancellationToken)
+        UserContext user, Guid cloudId, Profile profile, IReadOnlyList<CloudFileLink> known,
+        CancellationToken cancellationToken)
     {
         var uploaded = new List<CloudFileLink>();
         var skipped = new List<string>();
 
         async Task Attach(string path, string kind)
         {
+            // A file of this kind and name is already in the cloud copy, so a later push does not
+            // add it again.
+            if (known.Any(f => string.Equals(f.Kind, kind, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(f.FileName, Path.GetFileName(path), StringComparison.OrdinalIgnoreCase)))
+                return;
             if (!File.Exists(path))
             {
                 skipped.Add(Path.GetFileName(path));

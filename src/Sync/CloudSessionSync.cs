@@ -322,9 +322,9 @@ public sealed class CloudSessionSync(
                 // The conversation was deleted in the cloud after the link was recorded: not re-create
                 // it, or a session the person removed reappears.
                 logger.LogWarning("Cloud session {CloudId} for {SessionId} no longer exists; not re-creating it", cloudId, localSessionId);
-                // Marks every turn as pushed, so later passes skip this deleted session instead of
-                // appending to it again.
-                link = link with { PushedTurnCount = local.Turns.Count };
+                // Marks every turn and the profile as pushed, so later passes skip this deleted
+                // session instead of appending to it again.
+                link = link with { PushedTurnCount = local.Turns.Count, PushedProfileId = cloudProfileId };
                 return (SessionSyncOutcome.None with { Failed = 1 }, link);
 
             case CloudWriteOutcome.Rejected:

@@ -69,7 +69,11 @@ public sealed class JobTests2
     public async Task ProfilesSyncWithTheAccountOnlyOnceItIsEntitled()
     {
         await using var app = await AppUnderTest.StartAsync(BackendMode.Relay, beforeStart: (dataRoot, _) =>
-            Recordings.Store(dataRoot).SaveAsync(UserContext.Local, Recordings.Profile(UserContext.Local, "mine", "From this PC"), default));
+        {
+            var notes = Path.Combine(dataRoot, "notes.txt");
+            File.WriteAllText(notes, "Kafka notes.");
+            return Recordings.Store(dataRoot).SaveAsync(UserContext.Local, Recordings.Profile(UserContext.Local, "mine", "From this PC") with { KnowledgeBasePaths = [notes] }, default);
+        });
         await app.SignInAsync();
 
         // This PC's profile is imported into the account; the free account cannot sync it.
@@ -90,6 +94,15 @@ public sealed class JobTests2
         Assert.Contains("[sync] Synced, sessions waiting: 0", shown.ToString());
         var mine = Assert.Single(await api.ListAsync(default));
         Assert.Equal("From this PC", mine.Name);
+
+        // An edit here while this clock is behind the server's is sent past the cloud's stamp by
+        // more than the tolerance, so other devices see it as newer; its file is not sent again.
+        var local = (await store.GetAsync(owner, "mine", default))!;
+        await store.SaveAsync(owner, local with { Company = "Edited here", UpdatedAt = mine.UpdatedAt.AddMinutes(-5) }, default);
+        Assert.Equal(1, (await sync.PushAsync(owner, "mine", default)).Pushed);
+        var pushed = (await api.GetAsync(mine.Id, default))!;
+        Assert.Equal(("Edited here", "notes.txt"), (pushed.Company, Assert.Single(pushed.Files).FileName));
+        Assert.True(pushed.UpdatedAt - mine.UpdatedAt > TimeSpan.FromMilliseconds(1));
 
         // Another device renames it later than this device's next edit: last write wins, and the
         // push of that edit pulls the newer copy instead.
@@ -138,6 +151,13 @@ public sealed class JobTests2
         Assert.StartsWith("Logged — ", session.Title);
         Assert.Equal(answer.Text, turns[1].Text);
         Assert.Equal(answer.Cost, turns[1].CostUsd);
+
+        // Its profile is linked later and the cloud copy deleted on the web: one pass finds it
+        // gone, and later passes leave it.
+        await app.Get<IProfileSync>().SyncAsync(owner, default);
+        app.Servers.Backend.DeleteSessions();
+        Assert.Equal(1, (await app.Get<ISessionSync>().SyncAsync(owner, default)).Failed);
+        Assert.Equal(SessionSyncOutcome.None, await app.Get<ISessionSync>().SyncAsync(owner, default));
     }
 
     [Fact]
