@@ -196,6 +196,9 @@ public sealed class AuthService : IAuthService, IIdentityState
                 return SignInCallbackOutcome.Handled;
             }
 
+            // A new sign-in may be another account, so its identity is resolved afresh instead of
+            // kept from the previous session.
+            Sub = null;
             await ApplyTokensAsync(token, ct).ConfigureAwait(false);
             _logger.LogInformation("Sign-in complete ({Email})", Email ?? Sub ?? "unknown");
             SetStatus(AuthStatus.SignedIn);
@@ -251,8 +254,8 @@ public sealed class AuthService : IAuthService, IIdentityState
         finally
         {
             // Runs even if revocation throws or is cancelled, so local sign-out always completes
-            // and the vault entries are blanked.
-            await ClearAsync(ct).ConfigureAwait(false);
+            // and the vault entries are blanked; the writes take no token for the same reason.
+            await ClearAsync(CancellationToken.None).ConfigureAwait(false);
             SetStatus(AuthStatus.SignedOut);
         }
     }
@@ -385,8 +388,8 @@ public sealed class AuthService : IAuthService, IIdentityState
     /// </summary>
     private async Task ResolveIdentityAsync(CancellationToken ct)
     {
-        // Sub is cleared only by ClearAsync, so after the first sign-in, refreshes skip the /v1/me
-        // call entirely.
+        // Sub is cleared only by ClearAsync and by a completed sign-in, so refreshes skip the
+        // /v1/me call entirely.
         if (Sub is not null) return;
 
         // Fetch /v1/me with the just-issued access token rather than reading the

@@ -65,6 +65,11 @@ public sealed class JobTests
             ["grant_type"] = "refresh_token", ["refresh_token"] = refresh!, ["client_id"] = "ai-interview-desktop",
         }));
         Assert.Equal(System.Net.HttpStatusCode.BadRequest, reuse.StatusCode);
+
+        // A sign-out whose caller has already cancelled still forgets the stored session.
+        await app.SignInAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => app.Get<IAuthService>().SignOutAsync(new CancellationToken(true)));
+        Assert.Equal("", await app.Get<ISecretProvider>().GetAsync(UserContext.Local, "Auth:RefreshToken", default));
     }
 
     [Fact]
