@@ -6,7 +6,7 @@ namespace InterviewCopilot.Core.Backend;
 public static class CloudWriteStatus
 {
     /// <summary>
-    /// The fall-through mapping for statuses <i>not</i> mapped explicitly (NotFound/BadRequest/PaymentRequired). Within
+    /// The fall-through mapping for statuses <i>not</i> mapped explicitly (NotFound/Conflict/BadRequest/PaymentRequired/Forbidden). Within
     /// 4xx, 401/408/429 report Failed and every other 4xx reports Rejected. Anything outside 4xx reports Failed.
     /// </summary>
     public static CloudWriteOutcome ForUnmapped(System.Net.HttpStatusCode status) => status switch
