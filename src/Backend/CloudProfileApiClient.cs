@@ -228,7 +228,7 @@ public sealed class CloudProfileApiClient : ICloudProfileApi
         if (response.IsSuccessStatusCode)
             return CloudWriteOutcome.Applied;
 
-        // 404, 409, 400, 402 and 403 have their own outcomes. Any other status is left to
+        // 404, 409, 400 and 402 have their own outcomes. Any other status is left to
         // CloudWriteStatus.ForUnmapped.
         var outcome = response.StatusCode switch
         {
@@ -236,8 +236,8 @@ public sealed class CloudProfileApiClient : ICloudProfileApi
             HttpStatusCode.Conflict => CloudWriteOutcome.Stale,
             HttpStatusCode.BadRequest => CloudWriteOutcome.Rejected,
 
-            // 402 is the account limit; 403 is a plan without the entitlement.
-            HttpStatusCode.PaymentRequired or HttpStatusCode.Forbidden => CloudWriteOutcome.NotEntitled,
+            // 402 is the account limit.
+            HttpStatusCode.PaymentRequired => CloudWriteOutcome.NotEntitled,
 
             _ => CloudWriteStatus.ForUnmapped(response.StatusCode),
         };

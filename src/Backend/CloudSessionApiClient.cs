@@ -67,9 +67,8 @@ public sealed class CloudSessionApiClient : ICloudSessionApi
 
     /// <summary>Maps a non-2xx status onto the write-outcome buckets.</summary>
     /// <remarks>
-    /// 404 = <see cref="CloudWriteOutcome.NotFound"/>, 409 = <see cref="CloudWriteOutcome.Stale"/>,
-    /// 400 = <see cref="CloudWriteOutcome.Rejected"/>, 402 and 403 =
-    /// <see cref="CloudWriteOutcome.NotEntitled"/>; every other status falls through to
+    /// 404 = <see cref="CloudWriteOutcome.NotFound"/>, 400 = <see cref="CloudWriteOutcome.Rejected"/>,
+    /// 402 = <see cref="CloudWriteOutcome.NotEntitled"/>; every other status falls through to
     /// <see cref="CloudWriteStatus.ForUnmapped"/>.
     /// </remarks>
     private async Task<CloudWriteOutcome> ClassifyAsync(HttpResponseMessage response, string what, CancellationToken ct)
@@ -79,14 +78,13 @@ public sealed class CloudSessionApiClient : ICloudSessionApi
         if (response.IsSuccessStatusCode)
             return CloudWriteOutcome.Applied;
 
-        // Only 404, 409, 400, 402 and 403 are fixed here; 401, 408 and 429 become Failed and
-        // other 4xx Rejected via ForUnmapped, and 5xx becomes Failed.
+        // Only 404, 400 and 402 are fixed here; 401, 408 and 429 become Failed, 403 NotEntitled,
+        // 409 Stale and other 4xx Rejected via ForUnmapped, and 5xx becomes Failed.
         CloudWriteOutcome outcome = response.StatusCode switch
         {
             HttpStatusCode.NotFound => CloudWriteOutcome.NotFound,
-            HttpStatusCode.Conflict => CloudWriteOutcome.Stale,
             HttpStatusCode.BadRequest => CloudWriteOutcome.Rejected,
-            HttpStatusCode.PaymentRequired or HttpStatusCode.Forbidden => CloudWriteOutcome.NotEntitled,
+            HttpStatusCode.PaymentRequired => CloudWriteOutcome.NotEntitled,
             _ => CloudWriteStatus.ForUnmapped(response.StatusCode),
         };
 
