@@ -81,7 +81,7 @@ public static class HotkeyBindings
     ];
 
     /// <summary>
-    /// Phase 2 additions: settings, click-through toggle, opacity nudges,
+    /// Adds settings, click-through toggle, opacity nudges,
     /// and in-window tab switches.
     /// </summary>
     public static IReadOnlyList<HotkeyBinding> Phase2Defaults()
@@ -126,7 +126,7 @@ public static class HotkeyBindings
     }
 
     /// <summary>
-    /// Phase 3 additions: language swap + scroll + window move.
+    /// Adds language swap + scroll + window move.
     /// </summary>
     public static IReadOnlyList<HotkeyBinding> Phase3Defaults()
     {
@@ -150,7 +150,7 @@ public static class HotkeyBindings
         return result;
     }
 
-    /// <summary>Phase 4 additions: snap-to-corner shortcuts + pause/resume toggle.</summary>
+    /// <summary>Adds snap-to-corner shortcuts + pause/resume toggle.</summary>
     public static IReadOnlyList<HotkeyBinding> Phase4Defaults()
     {
         var result = new List<HotkeyBinding>(Phase3Defaults());
@@ -164,7 +164,7 @@ public static class HotkeyBindings
         return result;
     }
 
-    /// <summary>Phase 5 additions: Ctrl+H screenshot.</summary>
+    /// <summary>Adds the Ctrl+H screenshot.</summary>
     public static IReadOnlyList<HotkeyBinding> Phase5Defaults()
     {
         var result = new List<HotkeyBinding>(Phase4Defaults());
@@ -174,7 +174,7 @@ public static class HotkeyBindings
         return result;
     }
 
-    /// <summary>Phase 6 additions: Ctrl+Shift+N cycles the mode.</summary>
+    /// <summary>Adds Ctrl+Shift+N, which cycles the mode.</summary>
     public static IReadOnlyList<HotkeyBinding> Phase6Defaults()
     {
         var result = new List<HotkeyBinding>(Phase5Defaults());
@@ -183,7 +183,7 @@ public static class HotkeyBindings
     }
 
     /// <summary>
-    /// Phase 7 additions: Ctrl+Shift+[ / ] Response-card text-size nudges.
+    /// Adds Ctrl+Shift+[ / ] Response-card text-size nudges.
     /// Auto-repeat allowed so holding the chord changes the size continuously.
     /// </summary>
     public static IReadOnlyList<HotkeyBinding> Phase7Defaults()
@@ -203,7 +203,7 @@ public static class HotkeyBindings
     }
 
     /// <summary>
-    /// Phase 8 additions: Ctrl+Shift+V cycles the answer verbosity.
+    /// Adds Ctrl+Shift+V, which cycles the answer verbosity.
     /// </summary>
     public static IReadOnlyList<HotkeyBinding> Phase8Defaults()
     {

@@ -25,7 +25,7 @@ public interface IAudioCaptureSource : IAsyncDisposable
 
     double LastRmsDb { get; }
 
-    // Stage 6 (debug): cumulative bytes the source read from its device and frames it
+    // Debug counters: cumulative bytes the source read from its device and frames it
     // emitted. Zero output frames with a non-zero byte count means the device delivers
     // audio but the in-pipeline resample yields nothing for it.
     long TotalSourceBytes { get; }

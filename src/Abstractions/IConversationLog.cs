@@ -1,6 +1,6 @@
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 6: the per-session transcript. The log is an in-memory ledger with a best-effort mirror
+/// The per-session transcript. The log is an in-memory ledger with a best-effort mirror
 /// to disk; an `AppendTurn` is last-write-wins on (SessionId, TurnId) so a final for a pending turn
 /// replaces it.
 public interface IConversationLog

@@ -1,6 +1,6 @@
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 6.2: plain-text extraction from a `Profile.CvPath`.
+/// Plain-text extraction from a `Profile.CvPath`.
 public interface ICvParser
 {
     /// Return the CV text; null if the profile has no CV or the file is unreadable

@@ -1,6 +1,6 @@
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 4 window management. Implementation uses P/Invoke against the Win32 API:
+/// Window management. Implementation uses P/Invoke against the Win32 API:
 /// `SetWindowDisplayAffinity`, `SetWindowLongPtr` (`WS_EX_TOOLWINDOW`,
 /// `WS_EX_TRANSPARENT`), `SetWindowPos`.
 public interface IDisplayAffinityService

@@ -1,6 +1,6 @@
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 1 wires the in-process channel implementation. Consumers iterate with
+/// Implemented in-process over channels. Consumers iterate with
 /// `IAsyncEnumerable<T>` and cancel via the supplied <see cref="CancellationToken"/>;
 /// because `foreach await` does not honour cancellation for WaitToReadAsync alone,
 /// the test/dispatcher pattern uses:

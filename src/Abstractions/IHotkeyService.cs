@@ -1,6 +1,6 @@
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 4 global hotkeys. Win32 `RegisterHotKey` against the overlay's WPF window
+/// Global hotkeys. Win32 `RegisterHotKey` against the overlay's WPF window
 /// handle (or a hidden helper window if that proves unreliable). Actions publish
 /// `HotkeyActionEvent` onto the bus.
 ///

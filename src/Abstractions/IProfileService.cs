@@ -24,15 +24,15 @@ public interface IProfileService
     /// Clear the active profile (e.g. profile deletion). ActivePrompt is nulled.
     Task ClearActiveAsync(CancellationToken ct);
 
-    /// Stage 6.4 F5: advance to the NEXT profile (alphabetical order, wraparound) and make it
+    /// Advance to the NEXT profile (alphabetical order, wraparound) and make it
     /// active. The host persists the newly active id. No-op when the store has no profiles.
     Task CycleActiveAsync(CancellationToken ct);
 
-    /// Stage 6: F4 — toggle the active profile between Interview and MockInterview and rebuild
+    /// Toggle the active profile between Interview and MockInterview and rebuild
     /// `ActivePrompt`. No-op while no profile is active.
     Task CycleModeAsync(CancellationToken ct);
 
-    /// Stage 6.4 settings control: advance the ACTIVE profile's response verbosity
+    /// Settings control: advance the ACTIVE profile's response verbosity
     /// (Balanced → Concise → Detailed) through the same save/invalidate/rebuild path as
     /// CycleModeAsync.
     Task CycleVerbosityAsync(CancellationToken ct);

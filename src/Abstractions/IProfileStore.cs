@@ -17,7 +17,7 @@ public interface IProfileStore
 
     Task SetActiveIdAsync(UserContext user, string profileId, CancellationToken ct);
 
-    /// Path resolution helpers Stage 3 callers can use without poking File I/O directly.
+    /// Path resolution helpers callers can use without poking File I/O directly.
     string GetCvTextPath(UserContext user, string profileId);
 
     /// Returns the per-user profiles directory (created lazily). Useful for the future

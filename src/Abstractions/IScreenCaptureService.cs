@@ -2,7 +2,7 @@ using InterviewCopilot.Core.Screenshots;
 
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 4 F2: capture the ACTIVE display — whichever monitor the foreground
+/// Capture the ACTIVE display — whichever monitor the foreground
 /// window lives on — into a PNG under the data owner's screenshot directory (re-resolved per
 /// capture, so it follows a mid-session owner switch). Because the capture-exclusion flag
 /// (`WDA_EXCLUDEFROMCAPTURE`) can be ignored by Windows-native capture, the capture temporarily

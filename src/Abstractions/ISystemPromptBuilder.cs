@@ -1,6 +1,6 @@
 namespace InterviewCopilot.Core.Abstractions;
 
-/// Stage 3b: profile → core prompt; Stage 6 adds the mode artifacts per call.
+/// Profile → core prompt; the mode artifacts are added per call.
 public interface ISystemPromptBuilder
 {
     Task<AssembledSystemPrompt> BuildAsync(Profile profile, CancellationToken ct);

@@ -22,14 +22,14 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
     // Holds the pending auto-trigger's own CTS so a dead-air final can supersede a
     // still-debouncing trigger immediately instead of queueing behind it.
     private readonly PreemptibleCts _autoTrigger = new();
-    // Strict watermark (DEFECT 07): everything whose arrival is at or before this has already
+    // Strict watermark: everything whose arrival is at or before this has already
     // been answered, so a follow-up trigger back-fills only what came after it — regardless of
     // question count.
     private DateTime _answeredUpToUtc = DateTime.MinValue;
     // The *previous* answer's watermark, so Regenerate re-derives from the turn that question
     // was actually asked in instead of back-filling the entire post-answer window.
     private DateTime _previousAnsweredUpToUtc = DateTime.MinValue;
-    // DEFECT 05: screenshot ids a committed answer has actually consumed, so that answer's own
+    // Screenshot ids a committed answer has actually consumed, so that answer's own
     // screenshots are removed even when a fresh screenshot leaves the transcript watermark alone.
     private IReadOnlyList<Guid> _consumedScreenshotIds = [];
     private readonly object _watermarkGate = new();
@@ -38,7 +38,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
     /// changes the pumps or State at a time.
     /// </summary>
     private readonly SemaphoreSlim _sttGate = new(1, 1);
-    // DEFECT 05: the final assistant answer for the current question group.
+    // The final assistant answer for the current question group.
     private string? _lastAnswer;
     /// <summary>
     /// This is how long the interviewer must stay silent after a final before an auto-trigger
@@ -272,7 +272,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
                 // non-blank finals reach the conversation log.
                 if (transcript.IsFinal && !string.IsNullOrWhiteSpace(transcript.Text))
                     await LogTurnIfEnabledAsync(speaker.ToString(), transcript.Text, null, ct).ConfigureAwait(false);
-                // Question-driven triggering (DEFECT 07): a dead-air final from the interviewer
+                // Question-driven triggering: a dead-air final from the interviewer
                 // may hold the question to answer — question-shaped or not. Debounce, then go
                 // through the normal trigger path; a generation already running is fine, because
                 // the watermark means this back-fills only what arrived after the last answer.
@@ -586,7 +586,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
     // language while a paid call sits on the backend timeout must not block the hotkey loop.
     private void QueueProfilePush(string profileId)
     {
-        var user = _owner.Current; // captured now, not when the detached task runs (DEFECT 09)
+        var user = _owner.Current; // captured now, not when the detached task runs
         _ = Task.Run(async () =>
         {
             try { await _sync.PushAsync(user, profileId, CancellationToken.None).ConfigureAwait(false); }
@@ -596,7 +596,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
 
     private void QueueSessionPush(string sessionId)
     {
-        var user = _owner.Current; // captured now, not when the detached task runs (DEFECT 09)
+        var user = _owner.Current; // captured now, not when the detached task runs
         _ = Task.Run(async () =>
         {
             // The end time is stamped before the upload so the uploaded copy carries it. Each step
@@ -663,7 +663,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
     }
 
     /// <summary>
-    /// DEFECT 18: a superseded or cancelled generation must be announced, not silent —
+    /// A superseded or cancelled generation must be announced, not silent —
     /// both trigger supersession and a cancelled stream use this.
     /// </summary>
     private void PublishGenerationCancelled()
@@ -710,7 +710,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
     private async Task RunGenerationAsync(CancellationTokenSource llmCts, CancellationToken outerCt, bool isRegenerate)
     {
         // Snapshot BEFORE generation so turns arriving mid-generation aren't silently swallowed.
-        // DEFECT 07: back-fill exactly since the last watermark — no question counting.
+        // Back-fill exactly since the last watermark — no question counting.
         DateTime since;
         lock (_watermarkGate)
             since = isRegenerate ? _previousAnsweredUpToUtc : _answeredUpToUtc;
@@ -842,7 +842,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
             _bus.Publish(new StatusEvent("llm", StatusLevel.Error, "The answer failed unexpectedly — see the log.", null));
         }
 
-        // DEFECT 07: advance the watermark only on a COMPLETE answer. A cancelled or failed
+        // Advance the watermark only on a COMPLETE answer. A cancelled or failed
         // generation leaves it untouched, so the turns it never covered still back-fill next time.
         if (sawStop)
         {
@@ -856,7 +856,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
                 // snapshot taken before streaming began. Turns that arrived during the generation
                 // therefore stay newer than the watermark and are back-filled by the next trigger.
                 if (snapshot.LatestArrivalUtc > _answeredUpToUtc) _answeredUpToUtc = snapshot.LatestArrivalUtc;
-                // DEFECT 05: record which screenshots THIS answer actually consumed, so the
+                // Record which screenshots THIS answer actually consumed, so the
                 // next trigger's removal targets exactly those ids and can never touch a
                 // screenshot that arrived mid-generation — regardless of transcript activity.
                 if (allScreenshots.Count > 0)
