@@ -148,14 +148,14 @@ public sealed class ClaudeLanguageModel : ILanguageModel
 
         // Takes ownership of the response so it is disposed when the iterator finishes or is
         // abandoned, including after an error status is thrown.
-        using var response2 = response;
+        using var ownedResponse = response;
 
-        if (!response2.IsSuccessStatusCode)
+        if (!ownedResponse.IsSuccessStatusCode)
         {
             // Reads the error body with the caller's token only. The headers deadline has already
             // been lifted, so a slow error body is bounded only by the caller.
-            var err = await response2.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
-            var status = (int)response2.StatusCode;
+            var err = await ownedResponse.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+            var status = (int)ownedResponse.StatusCode;
             // Log the raw body (dev aid) but keep the user-facing message small: the parsed `error.message`
             // when the API sent one, else a terse marker. Never surface a raw HTML/JSON blob in the toast.
             _logger.LogError("Claude HTTP {Status}: {Body}", status, err);
@@ -164,7 +164,7 @@ public sealed class ClaudeLanguageModel : ILanguageModel
         }
 
         await foreach (var token in AnthropicSseParser
-                           .ParseAsync(response2, request.Model, LlmStreamTimeouts.Idle, _logger, ct)
+                           .ParseAsync(ownedResponse, request.Model, LlmStreamTimeouts.Idle, _logger, ct)
                            .ConfigureAwait(false))
         {
             yield return token;

@@ -17,7 +17,7 @@ namespace InterviewCopilot.Core.Llm;
 /// credential of its own.
 ///
 /// The request body is the same <see cref="LlmRequest"/> the engine already builds
-/// and hands to <see cref="AnthropicLanguageModel"/>, so this class contains no
+/// and hands to <see cref="ClaudeLanguageModel"/>, so this class contains no
 /// Anthropic-shaped code at all: it serializes the request, hands it to the relay,
 /// and parses the resulting SSE with the protocol-oblivious <see cref="AnthropicSseParser"/>.
 /// </summary>

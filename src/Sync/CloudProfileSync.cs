@@ -301,10 +301,9 @@ public sealed class CloudProfileSync : IProfileSync
             if (localProfile is not null && link is not null && IsNewerThan(localProfile.UpdatedAt, summary.UpdatedAt))
             {
                 // The local copy won last-write-wins — send it up.
-                var (text, repush) = await PushOneAsync(user, localProfile, remote, state, cancellationToken)
+                var (afterPush, repush) = await PushOneAsync(user, localProfile, remote, state, cancellationToken)
                     .ConfigureAwait(false);
-                // The tuple element is named text, but it holds the updated sync state.
-                state = text;
+                state = afterPush;
                 result = Combine(result, repush);
                 await SaveAsync().ConfigureAwait(false);
                 continue;

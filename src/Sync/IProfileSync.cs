@@ -2,7 +2,7 @@ using InterviewCopilot.Core.Abstractions;
 
 namespace InterviewCopilot.Core.Sync;
 
-/// The seam the shell's gates call; the only implementation is <see cref="ProfileSync"/> (no
+/// The seam the shell's gates call; the only implementation is <see cref="CloudProfileSync"/> (no
 /// mock/placeholder exists — pointed at a dead backend it fails soft to a queued outcome).
 public interface IProfileSync
 {

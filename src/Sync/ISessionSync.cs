@@ -6,7 +6,7 @@ namespace InterviewCopilot.Core.Sync;
 /// <summary>
 /// Carries local interview sessions to the cloud account of their data owner.
 /// </summary>
-/// The seam the shell's gates call; the only implementation is <see cref="SessionSync"/> (no mock/placeholder exists
+/// The seam the shell's gates call; the only implementation is <see cref="CloudSessionSync"/> (no mock/placeholder exists
 /// — pointed at a dead backend it fails soft to a Failure). Does NOT implement IDisposable.
 public interface ISessionSync
 {
