@@ -28,7 +28,7 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
     readonly IEventBus _bus;
     readonly EchoGate _echoGate;
     readonly List<float> _monoSrc = new(48000);
-    readonly short[] _outFrame = new short[320];
+    readonly short[] _outFrame = new short[AudioFormat.FrameSamples];
     readonly object _gate = new();
     readonly CancellationTokenSource _lifetime = new();
 
@@ -53,13 +53,13 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
     long _totalOutputFrames;
     volatile bool _running;
     int _restartAttempts;
-    double _rmsAvg = -120.0;
+    double _rmsAvg = AudioFormat.RmsFloorDb;
 
     // The MMDevice ID of the device currently captured, used to recognise the default-device and
     // device-removed notifications that apply to our own capture.
     volatile string _deviceId = string.Empty;
 
-    public double LastRmsDb { get; private set; } = -120.0;
+    public double LastRmsDb { get; private set; } = AudioFormat.RmsFloorDb;
     public string DeviceName { get; private set; } = "(none)";
     public string SourceFormat { get; private set; } = "(none)";
     public AudioSourceKind Kind => AudioSourceKind.Microphone;
@@ -133,10 +133,10 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
             _srcSampleRate = wf.SampleRate;
             // This is the number of source samples per 16 kHz output sample. For example, 48000 Hz
             // gives 3.0 and 44100 Hz gives 2.75.
-            _srcStep = _srcSampleRate / 16000.0;
+            _srcStep = _srcSampleRate / (double)AudioFormat.OutputSampleRate;
             // The low-pass runs only when the source rate is above 16 kHz, which means
             // downsampling. Equal or lower rates pass through unfiltered.
-            _filter = _srcSampleRate > 16000 ? new AntiAliasLowPass(_srcSampleRate) : null;
+            _filter = _srcSampleRate > AudioFormat.OutputSampleRate ? new AntiAliasLowPass(_srcSampleRate) : null;
             SourceFormat = $"{_srcEncoding} {_srcSampleRate}Hz {_srcBitsPerSample}b {_srcChannels}ch";
             _monoSrc.Clear();
             _srcReadPos = 0;
@@ -201,8 +201,8 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
 
     void ResetLevel()
     {
-        _rmsAvg = -120.0;
-        LastRmsDb = -120.0;
+        _rmsAvg = AudioFormat.RmsFloorDb;
+        LastRmsDb = AudioFormat.RmsFloorDb;
         _hasRmsSample = false;
     }
 
@@ -325,12 +325,12 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
         // Resampling needs sample i0+1 for the last output sample, so the buffer must hold more
         // than ceil(readPos + step * remaining) samples. At 48 kHz the step is 3.0, and a full
         // 320-sample frame from position 0 needs more than 960 mono samples.
-        int needed = (int)Math.Ceiling(_srcReadPos + _srcStep * (320 - _outOffset));
+        int needed = (int)Math.Ceiling(_srcReadPos + _srcStep * (AudioFormat.FrameSamples - _outOffset));
         if (_monoSrc.Count <= needed)
         {
             return false;
         }
-        while (_outOffset < 320)
+        while (_outOffset < AudioFormat.FrameSamples)
         {
             // Linear interpolation between the two neighbouring source samples. With a step of
             // 2.75 (44.1 kHz), position 5.5 mixes samples 5 and 6 half and half.
@@ -368,8 +368,8 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
     {
         // 320 samples of 16-bit audio are 640 bytes, which is 20 ms at 16 kHz. The bytes are
         // written little-endian, low byte first, and the RMS code reads them back the same way.
-        Span<byte> bytes = stackalloc byte[640];
-        for (int i = 0; i < 320; i++)
+        Span<byte> bytes = stackalloc byte[AudioFormat.FrameBytes];
+        for (int i = 0; i < AudioFormat.FrameSamples; i++)
         {
             short s = _outFrame[i];
             bytes[i * 2] = (byte)(s & 0xFF);
@@ -435,7 +435,7 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
     {
         if (pcm16.Length < 2)
         {
-            return -120.0;
+            return AudioFormat.RmsFloorDb;
         }
 
         long sumSquares = 0;
@@ -453,7 +453,7 @@ public sealed class MicrophoneCaptureService : IAudioCaptureSource, IAsyncDispos
         // log of zero.
         if (rms <= 1)
         {
-            return -120.0;
+            return AudioFormat.RmsFloorDb;
         }
 
         double normalizedRms = Math.Sqrt(rms) / 32768.0;

@@ -489,7 +489,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         var shot = await _screenCapture.CaptureActiveMonitorAsync(ct).ConfigureAwait(false);
         _screenshots.Append(shot);
         // The displayed count is out of 4.
-        _bus.Publish(new StatusEvent("screenshot", StatusLevel.Info, $"Screenshot captured ({_screenshots.Count}/4)", MessageKey: "Status_ScreenshotCaptured"));
+        _bus.Publish(new StatusEvent("screenshot", StatusLevel.Info, $"Screenshot captured ({_screenshots.Count}/{ScreenshotQueue.MaxItems})", MessageKey: "Status_ScreenshotCaptured"));
     }
 
     // "Start was clicked." Holds _sttGate across the transition and the pump start together
@@ -718,7 +718,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         var mode = _profiles.Active?.InterviewMode;
         // Drop the screenshots the last committed answer consumed. Regenerate answers again
         // from them, and coding mode keeps building on them.
-        var isCodingMode = string.Equals(mode, "coding", StringComparison.Ordinal);
+        var isCodingMode = string.Equals(mode, PromptTemplates.CodingMode, StringComparison.Ordinal);
         // Regenerate must keep the screenshots the last answer used, because it answers from them
         // again. Coding mode keeps them so later answers can build on them.
         if (!isRegenerate && !isCodingMode)
@@ -870,7 +870,7 @@ public sealed class CopilotOrchestrator : IHostedService, IAsyncDisposable
         // text, or a cancelled partial answer, leaves no assistant turn.
         if (sawStop && builder.Length > 0)
         {
-            await LogTurnIfEnabledAsync("Assistant", builder.ToString(), lastCost, outerCt).ConfigureAwait(false);
+            await LogTurnIfEnabledAsync(ConversationSpeakers.Assistant, builder.ToString(), lastCost, outerCt).ConfigureAwait(false);
             await NoteAnswerAsync(outerCt).ConfigureAwait(false);
         }
     }

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using InterviewCopilot.Core.Abstractions;
+using InterviewCopilot.Core.Audio;
 using InterviewCopilot.Core.Events;
 using InterviewCopilot.Core.Profiles;
 using Microsoft.Extensions.Logging;
@@ -236,7 +237,7 @@ public sealed class DeepgramSpeechToText : ISpeechToText
                         // completes the results channel, so the consumer's enumeration finishes.
                         return; // No retry, no blind reconnect.
                     }
-                    var url = BuildUrl(languageParam, options.EndpointingMs, 16000, 1, credential.Host);
+                    var url = BuildUrl(languageParam, options.EndpointingMs, AudioFormat.OutputSampleRate, AudioFormat.OutputChannels, credential.Host);
                     using var ws = new System.Net.WebSockets.ClientWebSocket();
                     // Needed so ws.HttpStatusCode is filled in after a failed handshake; the
                     // unauthorized check in the catch filter depends on it.

@@ -345,7 +345,7 @@ public sealed class CloudSessionSync(
     private static int AnswerCountOf(Conversation local)
     {
         return local.AnswerCount ??
-               local.Turns.Count(t => string.Equals(t.Speaker, "Assistant", StringComparison.Ordinal));
+               local.Turns.Count(t => string.Equals(t.Speaker, ConversationSpeakers.Assistant, StringComparison.Ordinal));
     }
 
     /// <summary>Whether this session has any turns recorded.</summary>
