@@ -63,7 +63,6 @@ public sealed class ScreenshotQueue
     public bool Remove(Guid id)
     {
         IReadOnlyList<Screenshot> snapshot;
-        bool removed;
         lock (_gate)
         {
             var index = _items.FindIndex(s => s.Id == id);
@@ -73,17 +72,12 @@ public sealed class ScreenshotQueue
             }
 
             _items.RemoveAt(index);
-            removed = true;
             snapshot = _items.ToArray();
         }
 
-        // Always true here; the not-found case has already returned false inside the lock.
-        if (removed)
-        {
-            _bus.Publish(new ScreenshotsChangedEvent(snapshot));
-        }
-
-        return removed;
+        // The not-found case has already returned false inside the lock.
+        _bus.Publish(new ScreenshotsChangedEvent(snapshot));
+        return true;
     }
 
     /// <summary>

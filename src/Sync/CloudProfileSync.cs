@@ -590,7 +590,7 @@ public sealed class CloudProfileSync : IProfileSync
                 // from the cloud here.
                 var files = uploaded.Count > 0
                     ? link.Files.Concat(uploaded).ToList()
-                    : (IReadOnlyList<CloudFileLink>)link.Files;
+                    : link.Files;
 
                 // The bumped stamp is stored locally too, so local and cloud copies stay the same
                 // version.
