@@ -7,32 +7,15 @@ namespace InterviewCopilot.Core.Sync;
 /// <summary>
 /// Immutable snapshot; every With method returns a new state and leaves this one unchanged.
 /// </summary>
-public sealed record ProfileSyncState
+public sealed record ProfileSyncState(
+    int SchemaVersion,
+    string OwnerId,
+    bool ImportCompleted,
+    DateTimeOffset? ImportCompletedAt,
+    IReadOnlyList<string> ImportedLocalIds,
+    IReadOnlyList<ProfileLink> Links)
 {
     public const int CurrentSchemaVersion = 1;
-
-    public int SchemaVersion { get; init; }
-    public string OwnerId { get; init; }
-    public bool ImportCompleted { get; init; }
-    public DateTimeOffset? ImportCompletedAt { get; init; }
-    public IReadOnlyList<string> ImportedLocalIds { get; init; }
-    public IReadOnlyList<ProfileLink> Links { get; init; }
-
-    public ProfileSyncState(
-        int SchemaVersion,
-        string OwnerId,
-        bool ImportCompleted,
-        DateTimeOffset? ImportCompletedAt,
-        IReadOnlyList<string> ImportedLocalIds,
-        IReadOnlyList<ProfileLink> Links)
-    {
-        this.SchemaVersion = SchemaVersion;
-        this.OwnerId = OwnerId;
-        this.ImportCompleted = ImportCompleted;
-        this.ImportCompletedAt = ImportCompletedAt;
-        this.ImportedLocalIds = ImportedLocalIds;
-        this.Links = Links;
-    }
 
     /// <summary>
     /// Starts at the current schema version with no links, no imported ids and the import not yet
@@ -78,67 +61,13 @@ public sealed record ProfileSyncState
     /// import is recorded this way.
     /// </summary>
     public ProfileSyncState WithImportCompleted(DateTimeOffset at) => this with { ImportCompleted = true, ImportCompletedAt = at };
-
-    public void Deconstruct(
-        out int SchemaVersion,
-        out string OwnerId,
-        out bool ImportCompleted,
-        out DateTimeOffset? ImportCompletedAt,
-        out IReadOnlyList<string> ImportedLocalIds,
-        out IReadOnlyList<ProfileLink> Links)
-    {
-        SchemaVersion = this.SchemaVersion;
-        OwnerId = this.OwnerId;
-        ImportCompleted = this.ImportCompleted;
-        ImportCompletedAt = this.ImportCompletedAt;
-        ImportedLocalIds = this.ImportedLocalIds;
-        Links = this.Links;
-    }
 }
 
-public sealed record ProfileLink
-{
-    public ProfileLink(
-        string LocalId,
-        Guid CloudId,
-        DateTimeOffset? LastPulledUpdatedAt,
-        DateTimeOffset? LastPushedUpdatedAt,
-        int LastKnownFileCount,
-        bool DeletePending,
-        IReadOnlyList<CloudFileLink> Files)
-    {
-        this.LocalId = LocalId;
-        this.CloudId = CloudId;
-        this.LastPulledUpdatedAt = LastPulledUpdatedAt;
-        this.LastPushedUpdatedAt = LastPushedUpdatedAt;
-        this.LastKnownFileCount = LastKnownFileCount;
-        this.DeletePending = DeletePending;
-        this.Files = Files;
-    }
-
-    public string LocalId { get; init; }
-    public Guid CloudId { get; init; }
-    public DateTimeOffset? LastPulledUpdatedAt { get; init; }
-    public DateTimeOffset? LastPushedUpdatedAt { get; init; }
-    public int LastKnownFileCount { get; init; }
-    public bool DeletePending { get; init; }
-    public IReadOnlyList<CloudFileLink> Files { get; init; }
-
-    public void Deconstruct(
-        out string LocalId,
-        out Guid CloudId,
-        out DateTimeOffset? LastPulledUpdatedAt,
-        out DateTimeOffset? LastPushedUpdatedAt,
-        out int LastKnownFileCount,
-        out bool DeletePending,
-        out IReadOnlyList<CloudFileLink> Files)
-    {
-        LocalId = this.LocalId;
-        CloudId = this.CloudId;
-        LastPulledUpdatedAt = this.LastPulledUpdatedAt;
-        LastPushedUpdatedAt = this.LastPushedUpdatedAt;
-        LastKnownFileCount = this.LastKnownFileCount;
-        DeletePending = this.DeletePending;
-        Files = this.Files;
-    }
-}
+public sealed record ProfileLink(
+    string LocalId,
+    Guid CloudId,
+    DateTimeOffset? LastPulledUpdatedAt,
+    DateTimeOffset? LastPushedUpdatedAt,
+    int LastKnownFileCount,
+    bool DeletePending,
+    IReadOnlyList<CloudFileLink> Files);
