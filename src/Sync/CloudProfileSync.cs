@@ -15,7 +15,7 @@ namespace InterviewCopilot.Core.Sync;
 /// The cloud store and the local store stay two stores. This class maintains
 /// <em>mirrors</em> instead: cloud profiles land in the local
 /// <see cref="IProfileStore"/> under <see cref="ProfileLink.LocalId"/>, so
-/// <see cref="IProfileStore.Active"/> resolves on every device like any other
+/// <see cref="IProfileService.Active"/> resolves on every device like any other
 /// profile, and the link record (<see cref="ProfileLink"/>) remembers which local
 /// profile is which cloud profile.
 /// </para>
